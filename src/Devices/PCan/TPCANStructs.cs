@@ -40,3 +40,16 @@ public struct TPCANChannelInformation
     public uint device_id;
     public uint channel_condition;
 }
+
+public enum TPCANDevice : byte
+{
+    PCAN_NONE = 0,      // 未定义
+    PCAN_PEAKCAN = 1,
+    PCAN_ISA = 2,
+    PCAN_DNG = 3,
+    PCAN_PCI = 4,
+    PCAN_USB = 5,
+    PCAN_PCC = 6,
+    PCAN_VIRTUAL = 7,   // 虚拟设备
+    PCAN_LAN = 8,
+}
