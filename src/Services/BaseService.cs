@@ -256,13 +256,22 @@ namespace CanLink.Services
                         }
                     }
 
-                    // 从设备读取一次数据（无数据时为null）
-                    var canMessage = ReadChannelDataSync(channel.ChannelInfo.ChannelIndex, cancellationToken);
-                    // A null result means no frame was available; the loop then polls again at
-                    // once, with no delay in this class.
-                    if (canMessage != null)
+                    try
                     {
-                        await channel.ReceiveMessageAsync(canMessage);
+                        // 从设备读取一次数据（无数据时为null）
+                        var canMessage = ReadChannelDataSync(channel.ChannelInfo.ChannelIndex, cancellationToken);
+                        // A null result means no frame was available; the loop then polls again at
+                        // once, with no delay in this class.
+                        if (canMessage != null)
+                        {
+                            await channel.ReceiveMessageAsync(canMessage);
+                        }
+                    }
+                    catch (Exception ex) when (ex is not OperationCanceledException)
+                    {
+                        // A failed read is logged and the loop goes on, so the channel keeps
+                        // delivering while the service stays connected.
+                        _debugLog($"读取通道{channel.ChannelInfo.ChannelIndex}数据异常: {ex.Message}");
                     }
                 }
             });

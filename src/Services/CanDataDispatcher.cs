@@ -172,7 +172,9 @@ namespace CanLink.Services
                 }
             }
 
-            _dataQueue?.Dispose();
+            // A worker still inside a consumer call pulls from the queue once it returns, so the
+            // queue is disposed only after the worker has ended.
+            if (_processingThread?.IsAlive != true) _dataQueue?.Dispose();
         }
     }
 }

@@ -229,9 +229,9 @@ namespace CanLink.Services
                 }
             }
 
-            // Disposed only after the thread has ended or the join attempt is over, because the
-            // thread uses the queue until then.
-            _sendQueue?.Dispose();
+            // Disposed only after the thread has ended, because the thread uses the queue until
+            // then and answers the remaining requests from it.
+            if (_sendingThread?.IsAlive != true) _sendQueue?.Dispose();
         }
     }
 }

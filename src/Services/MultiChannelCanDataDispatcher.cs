@@ -16,10 +16,9 @@ namespace CanLink.Services
         /// </summary>
         public CanDataDispatcher GetOrCreateChannelDispatcher(int channelIndex, int capacity = 1000)
         {
-            if (_isDisposed) throw new ObjectDisposedException(nameof(MultiChannelCanDataDispatcher));
-            
             lock (_dispatchersLock)
             {
+                if (_isDisposed) throw new ObjectDisposedException(nameof(MultiChannelCanDataDispatcher));
                 if (!_channelDispatchers.TryGetValue(channelIndex, out var dispatcher))
                 {
                     dispatcher = new CanDataDispatcher(capacity, $"Channel{channelIndex}");
@@ -61,8 +60,8 @@ namespace CanLink.Services
         
         public void Dispose()
         {
-            // The flag is set before taking the lock, so a concurrent caller can still pass the
-            // disposed check and add a dispatcher just before the loop runs.
+            // The flag is set before taking the lock; a caller already inside the lock adds its
+            // dispatcher before the loop runs, and later callers see the flag there.
             if (_isDisposed) return;
             _isDisposed = true;
             

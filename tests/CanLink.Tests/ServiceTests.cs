@@ -23,6 +23,21 @@ public class ServiceTests
         }
     }
 
+    private sealed class BusyConsumer : ICanDataConsumer
+    {
+        public readonly ManualResetEventSlim Started = new(), Finished = new();
+
+        public void ProcessCanDataChannel0(List<CanMessageModel> messages)
+        {
+            Started.Set();
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            while (watch.ElapsedMilliseconds < 1500) { }
+            Finished.Set();
+        }
+
+        public void ProcessCanDataChannel1(List<CanMessageModel> messages) { }
+    }
+
     private static List<CanMessageModel> Batch(uint id, int count = 1) =>
         Enumerable.Range(0, count).Select(_ => CanMessageModel.Create(id, [1], 1)).ToList();
 
@@ -59,5 +74,21 @@ public class ServiceTests
         dispatcher.Dispose();
         Assert.False(dispatcher.TryEnqueue(Batch(4, count: 2), 0));
         Assert.Equal(5, dispatcher.DroppedMessages);
+    }
+
+    [Fact]
+    public void CanDataDispatcher_DisposeDuringAConsumerCallLongerThanTheJoinTimeoutDoesNotBreakTheWorker()
+    {
+        var dispatcher = new CanDataDispatcher();
+        var consumer = new BusyConsumer();
+        dispatcher.AddConsumer(consumer);
+        Assert.True(dispatcher.TryEnqueue(Batch(1), 0));
+        Assert.True(consumer.Started.Wait(TimeSpan.FromSeconds(5)));
+
+        dispatcher.Dispose();
+
+        // The worker pulls from the queue again once the consumer returns.
+        Assert.True(consumer.Finished.Wait(TimeSpan.FromSeconds(5)));
+        Thread.Sleep(300);
     }
 }
