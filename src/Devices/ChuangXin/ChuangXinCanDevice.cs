@@ -25,21 +25,21 @@ public sealed partial class ChuangXinCanDevice : ICanDevice
     /// </summary>
     private static readonly Dictionary<CanBaudRate, CanBaudRateTiming> BaudRateMap = new()
     {
-        [(CanBaudRate)5000] = new("5K", 0xBF, 0xFF),
-        [(CanBaudRate)10000] = new("10K", 0x31, 0x1C),
-        [(CanBaudRate)20000] = new("20K", 0x18, 0x1C),
-        [(CanBaudRate)40000] = new("40K", 0x87, 0xFF),
-        [(CanBaudRate)50000] = new("50K", 0x09, 0x1C),
-        [(CanBaudRate)80000] = new("80K", 0x83, 0xFF),
-        [(CanBaudRate)100000] = new("100K", 0x04, 0x1C),
-        [(CanBaudRate)125000] = new("125K", 0x03, 0x1C),
-        [(CanBaudRate)200000] = new("200K", 0x81, 0xFA),
-        [(CanBaudRate)250000] = new("250K", 0x01, 0x1C),
-        [(CanBaudRate)400000] = new("400K", 0x80, 0xFA),
-        [(CanBaudRate)500000] = new("500K", 0x00, 0x1C),
-        [(CanBaudRate)666000] = new("666K", 0x80, 0xB6),
-        [(CanBaudRate)800000] = new("800K", 0x00, 0x16),
-        [(CanBaudRate)1000000] = new("1000K", 0x00, 0x14),
+        [CanBaudRate.Baud5000] = new("5K", 0xBF, 0xFF),
+        [CanBaudRate.Baud10000] = new("10K", 0x31, 0x1C),
+        [CanBaudRate.Baud20000] = new("20K", 0x18, 0x1C),
+        [CanBaudRate.Baud40000] = new("40K", 0x87, 0xFF),
+        [CanBaudRate.Baud50000] = new("50K", 0x09, 0x1C),
+        [CanBaudRate.Baud80000] = new("80K", 0x83, 0xFF),
+        [CanBaudRate.Baud100000] = new("100K", 0x04, 0x1C),
+        [CanBaudRate.Baud125000] = new("125K", 0x03, 0x1C),
+        [CanBaudRate.Baud200000] = new("200K", 0x81, 0xFA),
+        [CanBaudRate.Baud250000] = new("250K", 0x01, 0x1C),
+        [CanBaudRate.Baud400000] = new("400K", 0x80, 0xFA),
+        [CanBaudRate.Baud500000] = new("500K", 0x00, 0x1C),
+        [CanBaudRate.Baud666000] = new("666K", 0x80, 0xB6),
+        [CanBaudRate.Baud800000] = new("800K", 0x00, 0x16),
+        [CanBaudRate.Baud1000000] = new("1000K", 0x00, 0x14),
     };
 
     #region 公共属性
@@ -384,20 +384,20 @@ public sealed partial class ChuangXinCanDevice : ICanDevice
             var messages = _receiveBuffer ??= new TCCanMsg[100];
             // The request is the smaller of the caller's span and the 100-entry buffer. For
             // example, a 256-slot span asks for 100 frames.
-            uint response = (uint)Math.Min(buffer.Length, messages.Length);
-            uint received = TCCanApi.VCI_Receive(deviceType, deviceIndex, Config.Index, messages, response, ReadWaitTimeMs);
+            uint frameCount = (uint)Math.Min(buffer.Length, messages.Length);
+            uint received = TCCanApi.VCI_Receive(deviceType, deviceIndex, Config.Index, messages, frameCount, ReadWaitTimeMs);
             
             // Both zero and uint.MaxValue are treated as no frames for this call.
             if (received == 0 || received == uint.MaxValue)
                 return 0;
 
             // A count above the request would read past the requested range, so it is rejected.
-            if (received > response)
+            if (received > frameCount)
                 throw new CanChannelException(
                     Config.Index,
-                    $"接收返回值非法: {received}（本次请求上限 {response} 帧）");
+                    $"接收返回值非法: {received}（本次请求上限 {frameCount} 帧）");
 
-            for (int i = 0; i < (int)received; i++)
+            for (int i = 0; i < received; i++)
             {
                 var msg = messages[i];
                 // Payload length is clamped to 8, the classic CAN maximum, so a reported length of

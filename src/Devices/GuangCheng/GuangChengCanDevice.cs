@@ -202,28 +202,25 @@ public sealed class GuangChengCanDevice : ICanDevice, IAsyncDisposable
                 throw new CanChannelException(Config.Index, $"接收返回值非法: {received}（本次请求上限 {frameCount} 帧）");
             }
 
+            for (int i = 0; i < received; i++)
             {
-                int n = (int)received;
-                for (int i = 0; i < n; i++)
+                GCanMsg msg = receiveMsgs[i];
+                // 按实际长度（最多 8 字节）拷贝数据。
+                byte dataLength = Math.Min(msg.DataLen, (byte)8);
+                // Each frame gets its own array, because receiveMsgs is reused on the next
+                // read and would overwrite shared data.
+                var dataBuffer = new byte[dataLength];
+                if (dataLength > 0 && msg.Data != null)
                 {
-                    GCanMsg msg = receiveMsgs[i];
-                    // 按实际长度（最多 8 字节）拷贝数据。
-                    byte dataLength = Math.Min(msg.DataLen, (byte)8);
-                    // Each frame gets its own array, because receiveMsgs is reused on the next
-                    // read and would overwrite shared data.
-                    var dataBuffer = new byte[dataLength];
-                    if (dataLength > 0 && msg.Data != null)
-                    {
-                        Buffer.BlockCopy(msg.Data, 0, dataBuffer, 0, dataLength);
-                    }
-
-                    buffer[count++] = new CanFrame(
-                        id: msg.ID,
-                        data: dataBuffer,
-                        isExtended: msg.ExternFlag == 1,
-                        isRemote: msg.RemoteFlag == 1
-                    );
+                    Buffer.BlockCopy(msg.Data, 0, dataBuffer, 0, dataLength);
                 }
+
+                buffer[count++] = new CanFrame(
+                    id: msg.ID,
+                    data: dataBuffer,
+                    isExtended: msg.ExternFlag == 1,
+                    isRemote: msg.RemoteFlag == 1
+                );
             }
 
             return count;
