@@ -123,8 +123,7 @@ namespace CanLink.Services
                     try
                     {
                         // 阻塞等待发送请求，超时时间为100ms
-                        var req = _sendQueue.TryTake(out CanSendRequest request, 100);
-                        if (req)
+                        if (_sendQueue.TryTake(out CanSendRequest request, 100))
                         {
                             // SendAsync only ever enqueues WrappedSendRequest, so the cast
                             // succeeds for every item it adds.

@@ -93,6 +93,6 @@ public static class GCanConnectApi
     public static extern GCanConnectStatus ReadBoardInfo(
         UInt32 DeviceType,
         UInt32 DeviceInd,
-        out GCanBoardInfo ReadErrInfo);
+        out GCanBoardInfo BoardInfo);
     #endregion
 }
